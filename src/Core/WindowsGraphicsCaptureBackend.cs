@@ -321,7 +321,7 @@ public sealed class WindowsGraphicsCaptureBackend : IGpuCaptureBackend, ICapture
             // Same id as the IDirect3DDxgiInterfaceAccess declaration below; the projected surface
             // only reaches the native resource through this interface.
             var interopIid = new Guid("A9B3D012-3DF2-4EE3-B8D1-8695F457D3C1");
-            var qi = Marshal.QueryInterface(wrappedDxgi, in interopIid, out ppv);
+            var qi = Marshal.QueryInterface(wrappedDxgi, ref interopIid, out ppv);
             if (qi < 0 || ppv == nint.Zero)
                 Marshal.ThrowExceptionForHR(qi);
 

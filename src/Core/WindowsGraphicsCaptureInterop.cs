@@ -225,7 +225,7 @@ internal static class WindowsGraphicsCaptureInterop
 
             var dxgiIid = IdxgiDeviceGuid;
             // CreateDirect3D11DeviceFromDXGIDevice accepts only the DXGI view of the device.
-            hr = Marshal.QueryInterface(nativeDevice, in dxgiIid, out dxgiDevice);
+            hr = Marshal.QueryInterface(nativeDevice, ref dxgiIid, out dxgiDevice);
             if (hr < 0)
             {
                 Marshal.ThrowExceptionForHR(hr);

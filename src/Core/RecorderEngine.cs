@@ -18,6 +18,7 @@ public sealed class RecorderEngine : IDisposable
     private RecorderSettings _settings = new();
     private ICaptureBackend? _backend;
     private IVideoEncoder? _encoder;
+    private AudioRecorder? _audio;
     private BlockingCollection<QueuedFrame>? _queue;
     private Thread? _captureThread;
     private Thread? _encoderThread;
@@ -55,8 +56,8 @@ public sealed class RecorderEngine : IDisposable
     public int CaptureFallbackCount => (_backend as ICaptureBackendDiagnostics)?.FallbackCount ?? 0;
     public string CaptureBackendName { get; private set; } = "";
     public string EncoderName { get; private set; } = "";
-    public bool SystemAudioActive => false;
-    public bool MicrophoneActive => false;
+    public bool SystemAudioActive => _audio?.SystemActive ?? false;
+    public bool MicrophoneActive => _audio?.MicrophoneActive ?? false;
     public string CurrentFile { get; private set; } = "";
     public bool LastFinalizeSucceeded { get; private set; }
     public string LastFinalizeMessage { get; private set; } = "";
@@ -100,10 +101,14 @@ public sealed class RecorderEngine : IDisposable
                 try { backend.Initialize(area); }
                 catch (Exception ex) { throw new InvalidOperationException("The capture source could not start: " + ex.Message, ex); }
                 _baseName = UniqueBaseName(folder, DateTime.Now);
+                // Audio counts only while the clock runs; a source that cannot start is reported at stop.
+                _audio = AudioRecorder.Start(settings, _baseName, _clock);
                 _encoder = CreateEncoder(settings, backend, _baseName);
             }
             catch
             {
+                _audio?.Discard();
+                _audio = null;
                 backend.Dispose();
                 throw;
             }
@@ -199,6 +204,7 @@ public sealed class RecorderEngine : IDisposable
             _queue!.CompleteAdding();
             _encoderThread!.Join();
             var encoder = _encoder!;
+            _audio?.Finish(encoder);
             string? failure = null;
             try { encoder.Dispose(); }
             catch (Exception ex) { failure = "The encoder could not finish the file: " + ex.Message; }
@@ -212,6 +218,8 @@ public sealed class RecorderEngine : IDisposable
         }
         finally
         {
+            _audio?.Dispose();
+            _audio = null;
             _queue?.Dispose();
             _queue = null;
             lock (_gate)
@@ -236,9 +244,10 @@ public sealed class RecorderEngine : IDisposable
         if (failure is null && encoder is NvencH264Encoder nvenc)
         {
             var mux = NvencMp4Muxer.Mux(nvenc.OutputPath, _baseName + ".mp4", nvenc.EncodedSamples, _frameSize,
-                Math.Max(1, _settings.FramesPerSecond), null, _settings.AacBitrateKbps);
+                Math.Max(1, _settings.FramesPerSecond), _settings.MuxAudioIntoMp4 ? _audio?.TrackPath : null, _settings.AacBitrateKbps);
             if (mux.Success) CurrentFile = mux.Mp4File;
             else failure = $"{mux.Message} The H.264 stream was kept: {nvenc.OutputPath}.";
+            if (mux.Success && mux.AudioPcmBytes > 0) _audio?.MarkTrackInVideo();
         }
         if (failure is null)
         {
@@ -250,6 +259,8 @@ public sealed class RecorderEngine : IDisposable
             LastFinalizeSucceeded = false;
             LastFinalizeMessage = $"{failure}{faultNote} The partial file was kept for recovery: {encoder.OutputPath}";
         }
+        if (_audio?.CleanUp(failure is null) is { Length: > 0 } audioNote)
+            LastFinalizeMessage += " " + audioNote;
     }
 
     private void CaptureLoop()
@@ -406,7 +417,8 @@ public sealed class RecorderEngine : IDisposable
         return settings.VideoEncoder switch
         {
             VideoEncoderKind.BuiltInMjpeg => new MjpegAviEncoder(baseName + ".avi.partial", size, fps, settings.JpegQuality),
-            VideoEncoderKind.MediaFoundationH264 => new MediaFoundationH264Encoder(baseName + ".mp4", size, fps, settings.H264BitrateMbps, settings.MuxAudioIntoMp4, settings.AacBitrateKbps),
+            VideoEncoderKind.MediaFoundationH264 => new MediaFoundationH264Encoder(baseName + ".mp4", size, fps, settings.H264BitrateMbps,
+                settings.MuxAudioIntoMp4 && _audio is { HasSources: true }, settings.AacBitrateKbps),
             VideoEncoderKind.NvidiaH264 => backend is IGpuCaptureBackend { SupportsGpuFrames: true }
                 ? new NvencH264Encoder(baseName + ".h264", size.Width, size.Height, fps, settings.H264BitrateMbps, settings.NvencPreset,
                     settings.NvencRateControl, settings.NvencH264Profile, settings.NvencUsageMode, settings.NvencMaxBitrateMbps,

@@ -209,7 +209,7 @@ public sealed class RecorderEngine : IDisposable
             try { encoder.Dispose(); }
             catch (Exception ex) { failure = "The encoder could not finish the file: " + ex.Message; }
             _backend!.Dispose();
-            Finalize(encoder, failure);
+            MakeFinalFile(encoder, failure);
         }
         catch (Exception ex)
         {
@@ -230,7 +230,7 @@ public sealed class RecorderEngine : IDisposable
         }
     }
 
-    private void Finalize(IVideoEncoder encoder, string? failure)
+    private void MakeFinalFile(IVideoEncoder encoder, string? failure)
     {
         var frames = encoder.FramesWritten;
         var length = Elapsed.ToString(@"hh\:mm\:ss");
@@ -257,7 +257,8 @@ public sealed class RecorderEngine : IDisposable
         else
         {
             LastFinalizeSucceeded = false;
-            LastFinalizeMessage = $"{failure}{faultNote} The partial file was kept for recovery: {encoder.OutputPath}";
+            var kept = encoder is MjpegAviEncoder ? "The partial file was kept for recovery" : "The unfinished file was kept";
+            LastFinalizeMessage = $"{failure}{faultNote} {kept}: {encoder.OutputPath}";
         }
         if (_audio?.CleanUp(failure is null) is { Length: > 0 } audioNote)
             LastFinalizeMessage += " " + audioNote;

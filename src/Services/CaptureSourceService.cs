@@ -1,5 +1,6 @@
 using System.Runtime.InteropServices;
 using System.Text;
+using WelsaRix.Core;
 using WelsaRix.Models;
 
 namespace WelsaRix.Services;
@@ -12,15 +13,6 @@ public sealed class CaptureSourceService
 {
     private const uint MONITOR_DEFAULTTONEAREST = 2;
 
-    [StructLayout(LayoutKind.Sequential)]
-    private struct RECT
-    {
-        public int Left;
-        public int Top;
-        public int Right;
-        public int Bottom;
-    }
-
     private delegate bool EnumWindowsProc(nint hwnd, nint lParam);
 
     [DllImport("user32.dll")] private static extern bool EnumWindows(EnumWindowsProc callback, nint lParam);
@@ -28,7 +20,6 @@ public sealed class CaptureSourceService
     [DllImport("user32.dll")] private static extern bool IsIconic(nint hwnd);
     [DllImport("user32.dll", CharSet = CharSet.Unicode)] private static extern int GetWindowTextLengthW(nint hwnd);
     [DllImport("user32.dll", CharSet = CharSet.Unicode)] private static extern int GetWindowTextW(nint hwnd, StringBuilder text, int maxCount);
-    [DllImport("user32.dll")] private static extern bool GetWindowRect(nint hwnd, out RECT rect);
     [DllImport("user32.dll")] private static extern uint GetWindowThreadProcessId(nint hwnd, out uint processId);
     [DllImport("user32.dll")] private static extern nint MonitorFromPoint(Point pt, uint flags);
 
@@ -66,9 +57,8 @@ public sealed class CaptureSourceService
             var length = GetWindowTextLengthW(hwnd);
             if (length <= 0) return true;
             GetWindowThreadProcessId(hwnd, out var pid);
-            if (pid == ownPid || !GetWindowRect(hwnd, out var r)) return true;
-            var bounds = Rectangle.FromLTRB(r.Left, r.Top, r.Right, r.Bottom);
-            if (bounds.Width <= 0 || bounds.Height <= 0) return true;
+            var bounds = CaptureNativeMethods.GetWindowBounds(hwnd);
+            if (pid == ownPid || bounds.Width <= 0 || bounds.Height <= 0) return true;
             var title = new StringBuilder(length + 1);
             GetWindowTextW(hwnd, title, title.Capacity);
             list.Add(new CaptureSourceInfo

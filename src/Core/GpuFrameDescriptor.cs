@@ -38,7 +38,6 @@ public sealed class GpuFrameDescriptor : IDisposable
     public int DxgiFormat { get; }
     public long SourceFrameNumber { get; }
     public bool OwnsReferences { get; }
-    public bool CanMaterialize => _materializer is not null;
 
     /// <summary>
     /// A CPU copy of the texture, for encoders that take Bitmaps.

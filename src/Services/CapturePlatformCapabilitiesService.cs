@@ -2,7 +2,7 @@ using Windows.Graphics.Capture;
 
 namespace WelsaRix.Services;
 
-public sealed record CapturePlatformCapabilities(bool WindowsGraphicsCaptureSupported, int ScreenCount, string Summary);
+public sealed record CapturePlatformCapabilities(string Summary);
 
 /// <summary>
 /// Tells which capture paths this machine offers; the main window shows the summary beside the
@@ -16,7 +16,7 @@ public sealed class CapturePlatformCapabilitiesService
         try { wgc = OperatingSystem.IsWindowsVersionAtLeast(10, 0, 18362) && GraphicsCaptureSession.IsSupported(); }
         catch { wgc = false; }
         var screens = Screen.AllScreens.Length;
-        return new CapturePlatformCapabilities(wgc, screens,
+        return new CapturePlatformCapabilities(
             $"WGC {(wgc ? "supported" : "not supported")} • GDI/BitBlt • {screens} screen(s)");
     }
 }

@@ -304,7 +304,17 @@ public sealed class RecorderEngine : IDisposable
             // skipped and the previous frame stays on screen.
             if (!gpu.WaitForGpuFrame((int)(frameTicks / TimeSpan.TicksPerMillisecond)) || !gpu.TryAcquireGpuFrame(out var frame))
                 return;
-            item = new QueuedFrame(packet, frame);
+            if (_encoder is IGpuVideoEncoder { SupportsD3D11TextureInput: true })
+            {
+                item = new QueuedFrame(packet, frame);
+            }
+            else
+            {
+                // The read-back uses the backend's D3D11 immediate context, which is single-threaded,
+                // so it runs here on the capture thread like the acquire, and the texture goes back at once.
+                using (frame) item = new QueuedFrame(packet with { Frame = frame.MaterializeCpuCopy() }, null);
+                Interlocked.Increment(ref _cpuFramesMaterializedFromGpu);
+            }
         }
         else
         {
@@ -336,18 +346,11 @@ public sealed class RecorderEngine : IDisposable
                 if (broken) continue;
                 if (item.GpuFrame is { } gpuFrame)
                 {
-                    if (_encoder is IGpuVideoEncoder { SupportsD3D11TextureInput: true } gpuEncoder)
-                    {
-                        gpuEncoder.WriteGpuFrame(item.Packet, gpuFrame);
-                        if (gpuEncoder is NvencH264Encoder nvenc)
-                            Interlocked.Exchange(ref _gpuNv12ConvertedFrames, nvenc.Nv12GpuConvertedFrames);
-                    }
-                    else
-                    {
-                        using var cpuCopy = gpuFrame.MaterializeCpuCopy();
-                        Interlocked.Increment(ref _cpuFramesMaterializedFromGpu);
-                        _encoder!.WriteFrame(item.Packet with { Frame = cpuCopy });
-                    }
+                    // Only an encoder that takes D3D11 textures is handed GPU frames (see CaptureOne).
+                    var gpuEncoder = (IGpuVideoEncoder)_encoder!;
+                    gpuEncoder.WriteGpuFrame(item.Packet, gpuFrame);
+                    if (gpuEncoder is NvencH264Encoder nvenc)
+                        Interlocked.Exchange(ref _gpuNv12ConvertedFrames, nvenc.Nv12GpuConvertedFrames);
                 }
                 else
                 {

@@ -35,11 +35,20 @@ public sealed class MjpegAviEncoder : IVideoEncoder
     {
         var frame = packet.Frame ?? throw new ArgumentException("The built-in encoder needs a CPU frame.", nameof(packet));
         var jpeg = Encode(frame);
-        var slot = packet.Timestamp100Ns / _frameDuration100Ns;
-        while (_lastFrame is not null && _writer.FrameCount < slot)
-            _writer.WriteFrame(_lastFrame);
+        RepeatLastFrameUntil(packet.Timestamp100Ns);
         _writer.WriteFrame(jpeg);
         _lastFrame = jpeg;
+    }
+
+    /// <summary>
+    /// Fills every frame slot that ends by <paramref name="timestamp100Ns"/> with the last
+    /// frame: the gaps between frames, and at stop the still ending after the last new picture.
+    /// </summary>
+    public void RepeatLastFrameUntil(long timestamp100Ns)
+    {
+        var slot = timestamp100Ns / _frameDuration100Ns;
+        while (_lastFrame is not null && _writer.FrameCount < slot)
+            _writer.WriteFrame(_lastFrame);
     }
 
     private byte[] Encode(Bitmap frame)

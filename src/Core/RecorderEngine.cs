@@ -204,6 +204,9 @@ public sealed class RecorderEngine : IDisposable
             _queue!.CompleteAdding();
             _encoderThread!.Join();
             var encoder = _encoder!;
+            // MJPEG has no timestamps: the last picture lasts up to the stop time, so the video
+            // and the audio cut to it keep the whole recording. A broken encoder writes no more.
+            if (_fault is null) (encoder as MjpegAviEncoder)?.RepeatLastFrameUntil(Elapsed.Ticks);
             _audio?.Finish(encoder);
             string? failure = null;
             try { encoder.Dispose(); }

@@ -10,23 +10,30 @@ public class RecorderEngineTests
     private const int WM_HOTKEY = 0x0312;
 
     [Fact]
-    public async Task RegionRecordingGivesAnAviThatMatchesTheSettings()
+    public async Task DesktopRecordingGivesAnAviAsLongAsTheRecording()
     {
         var settings = RegionSettings(NewFolder());
+        (settings.CaptureMode, settings.FramesPerSecond) = (CaptureMode.VirtualDesktop, 60);
         using var engine = new RecorderEngine();
         engine.Start(settings);
         Assert.EndsWith(".avi.partial", engine.CurrentFile);
-        Thread.Sleep(1500);
+        Thread.Sleep(1000);
+        // A full-screen capture here takes several frame slots: stopping during one leaves every
+        // slot after its start to be filled with the last frame.
+        var captured = engine.CapturedFrames;
+        Assert.True(WaitFor(() => engine.CapturedFrames > captured));
+        Thread.Sleep(100);
         await engine.StopAsync("test");
 
         Assert.True(engine.LastFinalizeSucceeded, engine.LastFinalizeMessage);
         Assert.Equal(RecorderState.Idle, engine.State);
         Assert.Empty(Directory.GetFiles(settings.OutputDirectory, "*.partial"));
         using var avi = MjpegAviReader.Open(engine.CurrentFile);
-        Assert.Equal((160, 120, 10), (avi.Width, avi.Height, avi.FramesPerSecond));
-        Assert.InRange(avi.FrameCount, engine.Elapsed.TotalSeconds * 10 - 2, engine.Elapsed.TotalSeconds * 10 + 1);
+        var screen = SystemInformation.VirtualScreen.Size;
+        Assert.Equal((screen.Width, screen.Height, 60), (avi.Width, avi.Height, avi.FramesPerSecond));
+        Assert.InRange(avi.FrameCount, engine.Elapsed.TotalSeconds * 60 - 1, engine.Elapsed.TotalSeconds * 60 + 1);
         using var last = avi.ReadBitmap(avi.FrameCount - 1);
-        Assert.Equal(new Size(160, 120), last.Size);
+        Assert.Equal(screen, last.Size);
     }
 
     [Fact]

@@ -92,8 +92,9 @@ public sealed class AudioRecorder : IDisposable
         var muxer = encoder as IAudioMuxCapableVideoEncoder;
         var videoTakesAudio = muxer is { AudioStreamEnabled: true } || (encoder is NvencH264Encoder && _settings.MuxAudioIntoMp4);
         TrackPath = _sources.Count == 1 ? _sources[0].Path : null;
-        // Two sources go into the video as their mix even when no MIX.wav is kept.
-        if (_settings.BuildMixedAudioTrack || (_sources.Count > 1 && videoTakesAudio))
+        // Two sources, or one whose gain is not 100 %, go into the video as their mix even when
+        // no MIX.wav is kept.
+        if (_settings.BuildMixedAudioTrack || (videoTakesAudio && (_sources.Count > 1 || _sources[0].GainPercent != 100)))
         {
             try
             {

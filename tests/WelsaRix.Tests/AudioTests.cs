@@ -74,16 +74,20 @@ public class AudioTests
     public void SourceWavsGoOnlyWhenTheirAudioLivesElsewhere()
     {
         var dir = TestSupport.NewFolder();
-        string[] Record(bool mix, bool mic, bool videoCarriesAudio)
+        var trackPeak = 0f;
+        string[] Record(bool mix, bool mic, bool videoCarriesAudio, int systemGain = 100)
         {
             var settings = TestSupport.RegionSettings(dir);
             (settings.RecordSystemAudio, settings.RecordMicrophone, settings.BuildMixedAudioTrack, settings.KeepSeparateAudioFiles) = (true, mic, mix, false);
+            settings.SystemAudioGainPercent = systemGain;
             var stem = Guid.NewGuid().ToString("N");
             var clock = Stopwatch.StartNew();
             var audio = AudioRecorder.Start(settings, Path.Combine(dir, stem), clock)!;
             Thread.Sleep(300);
             clock.Stop();
-            audio.Finish(new FakeEncoder(videoCarriesAudio));
+            var encoder = new FakeEncoder(videoCarriesAudio);
+            audio.Finish(encoder);
+            trackPeak = encoder.TrackPeak;
             audio.CleanUp(videoSaved: true);
             return Directory.GetFiles(dir, stem + ".*").Select(f => Path.GetFileName(f).Split('.')[1]).OrderBy(x => x).ToArray();
         }
@@ -91,8 +95,12 @@ public class AudioTests
         Assert.Equal(new[] { "MIX" }, Record(mix: true, mic: true, videoCarriesAudio: false));
         // Without a mix, a source a video such as the AVI does not carry holds its audio nowhere else.
         Assert.Equal(new[] { "SYSTEM" }, Record(mix: false, mic: false, videoCarriesAudio: false));
-        // A source the video carries goes.
+        // A source the video carries goes; the tone stand-in peaks at 0.25.
         Assert.Empty(Record(mix: false, mic: false, videoCarriesAudio: true));
+        Assert.InRange(trackPeak, 0.24f, 0.26f);
+        // One source at 50 % goes into the video through a mix with its gain, and that mix goes too.
+        Assert.Empty(Record(mix: false, mic: false, videoCarriesAudio: true, systemGain: 50));
+        Assert.InRange(trackPeak, 0.12f, 0.13f);
         // Two sources go into the video as their mix, which is not kept as a file.
         Assert.Empty(Record(mix: false, mic: true, videoCarriesAudio: true));
     }
@@ -105,7 +113,14 @@ public class AudioTests
         public bool SupportsTimestamps => true;
         public bool AudioStreamEnabled => audio;
         public long AudioPcmBytesWritten { get; private set; }
-        public void WritePcmWaveTrack(string wavePath) => AudioPcmBytesWritten = new FileInfo(wavePath).Length;
+        public float TrackPeak { get; private set; }
+        public void WritePcmWaveTrack(string wavePath)
+        {
+            AudioPcmBytesWritten = new FileInfo(wavePath).Length;
+            using var reader = new WaveFileReader(wavePath);
+            var samples = new float[reader.SampleCount * reader.WaveFormat.Channels];
+            TrackPeak = samples.Take(reader.ToSampleProvider().Read(samples, 0, samples.Length)).Max(Math.Abs);
+        }
         public void WriteFrame(VideoFramePacket packet) { }
         public void Dispose() { }
     }

@@ -1,9 +1,10 @@
 namespace WelsaRix.Core;
 
 /// <summary>
-/// Tries its engines in order: at Initialize, and again when the engine in use fails during
-/// recording. Each step down is counted with its reason. While the engine in use is Windows
-/// Graphics Capture, its GPU frames are passed through.
+/// Tries its engines in order: at Initialize, and again when the engine in use throws from
+/// CaptureFrame during recording. Each step down is counted with its reason. While the engine in
+/// use is Windows Graphics Capture, its GPU frames are passed through; there a failure is no step
+/// down, as WaitForGpuFrame then just returns false.
 /// </summary>
 public sealed class AutoCaptureBackend : IGpuCaptureBackend, ICaptureBackendDiagnostics
 {

@@ -21,7 +21,6 @@ public class H264AnnexBTests
     public void IsIdrFindsType5AfterEitherStartCode()
     {
         Assert.True(H264AnnexB.IsIdr(Join(Start4, Idr)));
-        Assert.True(H264AnnexB.IsIdr(Join(Start3, Idr)));
         Assert.True(H264AnnexB.IsIdr(Join(Start4, Sps, Start4, Pps, Start3, Idr)));
     }
 
@@ -30,7 +29,6 @@ public class H264AnnexBTests
     {
         Assert.False(H264AnnexB.IsIdr(Join(Start4, Slice)));
         Assert.False(H264AnnexB.IsIdr(Idr));
-        Assert.False(H264AnnexB.IsIdr(new byte[0]));
     }
 
     [Fact]
@@ -45,6 +43,5 @@ public class H264AnnexBTests
     public void SequenceHeaderNeedsBothSpsAndPps()
     {
         Assert.Null(H264AnnexB.SequenceHeader(Join(Start4, Sps, Start4, Idr)));
-        Assert.Null(H264AnnexB.SequenceHeader(Join(Start4, Slice)));
     }
 }

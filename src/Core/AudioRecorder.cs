@@ -78,8 +78,8 @@ public sealed class AudioRecorder : IDisposable
     /// </summary>
     public void Finish(IVideoEncoder encoder)
     {
-        // A video without timestamps (MJPEG) lasts its frame count, which can end before the clock
-        // did when the last capture was slow; one with timestamps keeps every recorded moment.
+        // A video without timestamps (MJPEG) lasts its frame count, which ends up to one frame slot
+        // before the clock did; one with timestamps keeps every recorded moment.
         var end = encoder.SupportsTimestamps
             ? _clock.Elapsed
             : TimeSpan.FromTicks(encoder.FramesWritten * (TimeSpan.TicksPerSecond / Math.Max(1, _settings.FramesPerSecond)));

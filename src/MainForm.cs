@@ -25,6 +25,7 @@ public class MainForm : Form
     private UiPresentationMode _uiPresentation = UiPresentationMode.Full;
     private bool _allowExit;
     private bool _captureModeActionReady;
+    private bool _applyingRecordingProfile;
     private MiniRecorderForm? _miniForm;
 
     private IContainer? components;
@@ -232,14 +233,14 @@ public class MainForm : Form
         numBitrate.ValueChanged += (_, _) =>
         {
             // This guard stops the profile from being forced to "Custom" while the constructor is
-            // still loading saved values into the controls.
-            if (!_captureModeActionReady) return;
+            // still loading saved values into the controls, or while a chosen preset sets them.
+            if (!_captureModeActionReady || _applyingRecordingProfile) return;
             cboRecordingProfile.SelectedItem = "Custom";
             UpdateSizeEstimate();
         };
         numQuality.ValueChanged += (_, _) =>
         {
-            if (!_captureModeActionReady) return;
+            if (!_captureModeActionReady || _applyingRecordingProfile) return;
             cboRecordingProfile.SelectedItem = "Custom";
             UpdateSizeEstimate();
         };
@@ -306,9 +307,13 @@ public class MainForm : Form
 
     private void ApplyV2820VideoFirstMigration()
     {
+        // Runs once: the mark is saved with the settings, so later launches keep the user's own
+        // choices even when they still match a trigger.
+        if (_settings.VideoFirstMigrationApplied) return;
+        _settings.VideoFirstMigrationApplied = true;
         // Two triggers: a legacy frame rate of 5 fps or less with Media Foundation H.264, or the
         // combination of Media Foundation, full desktop and Auto backend. If neither holds,
-        // nothing changes.
+        // nothing else changes.
         var legacyFpsDefault = _settings.FramesPerSecond <= 5 &&
                                _settings.VideoEncoder == VideoEncoderKind.MediaFoundationH264;
         var firstRunDefault = _settings.VideoEncoder == VideoEncoderKind.MediaFoundationH264 &&
@@ -495,6 +500,7 @@ public class MainForm : Form
         // numbers.
         if (!_captureModeActionReady ||
             cboRecordingProfile.SelectedItem is not string profile) return;
+        _applyingRecordingProfile = true;
         switch (profile)
         {
             case "Compact":
@@ -517,9 +523,11 @@ public class MainForm : Form
                 numQueue.Value = Math.Max(numQueue.Value, 24);
                 break;
             default:
+                _applyingRecordingProfile = false;
                 UpdateSizeEstimate();
                 return;
         }
+        _applyingRecordingProfile = false;
 
         // Keeps the VBR ceiling from falling below the preset bitrate.
         if (numNvMaxBitrate.Value < numBitrate.Value)
@@ -527,7 +535,7 @@ public class MainForm : Form
 
         // Presets switch to Media Foundation H.264 when it is usable. If no match is found,
         // FirstOrDefault returns the default tuple with index 0, so the following check
-        // re-verifies that entry before selecting it.
+        // re-verifies that entry, usability included, before selecting it.
         var h264EncoderIndex = cboEncoder.Items
             .Cast<object>()
             .Select((item, index) => (item, index))
@@ -537,7 +545,8 @@ public class MainForm : Form
                 encoder.Implemented && encoder.Available).index;
         if (cboEncoder.Items.Count > h264EncoderIndex && h264EncoderIndex >= 0 &&
             cboEncoder.Items[h264EncoderIndex] is EncoderCapability h264Encoder &&
-            h264Encoder.Kind == VideoEncoderKind.MediaFoundationH264)
+            h264Encoder.Kind == VideoEncoderKind.MediaFoundationH264 &&
+            h264Encoder.Implemented && h264Encoder.Available)
         {
             cboEncoder.SelectedIndex = h264EncoderIndex;
         }

@@ -116,6 +116,10 @@ namespace WelsaRix.Models
         public int NvencConstQp { get; set; } = 23;
         public int NvencGopSeconds { get; set; } = 2;
         /// <summary>
+        /// Set once the main window has applied its video-first migration, which then never runs again.
+        /// </summary>
+        public bool VideoFirstMigrationApplied { get; set; }
+        /// <summary>
         /// int.MinValue means no mini window position has been saved.
         /// </summary>
         public int MiniWindowX { get; set; } = int.MinValue;

@@ -35,6 +35,23 @@ public class MainFormTests
     }
 
     [Fact]
+    public void VideoFirstMigrationRunsOnceAndKeepsLaterAudioChoices()
+    {
+        WithMainForm(new RecorderSettings { OutputDirectory = NewFolder(), RecordSystemAudio = false },
+            form => Assert.True(Field<CheckBox>(form, "chkSystemAudio").Checked));
+        var store = new SettingsStore();
+        var chosen = store.Load();
+        // As saved on Windows, where Media Foundation stays the chosen encoder.
+        chosen.VideoEncoder = VideoEncoderKind.MediaFoundationH264;
+        chosen.RecordSystemAudio = false;
+        chosen.AacBitrateKbps = 96;
+        store.Save(chosen);
+        OnUiThread(() => new MainForm().Dispose());
+        Assert.False(store.Load().RecordSystemAudio);
+        Assert.Equal(96, store.Load().AacBitrateKbps);
+    }
+
+    [Fact]
     public void CorruptSettingsFileGivesDefaults()
     {
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", NewFolder());
@@ -100,6 +117,7 @@ public class MainFormTests
 
             var profile = Field<ComboBox>(form, "cboRecordingProfile");
             profile.SelectedItem = "Compact";
+            Assert.Equal("Compact", profile.SelectedItem);
             Assert.Equal(62, Field<NumericUpDown>(form, "numQuality").Value);
             Assert.StartsWith("Size: MJPEG", Field<Label>(form, "lblSizeEstimate").Text);
 

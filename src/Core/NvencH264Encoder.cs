@@ -122,22 +122,22 @@ public sealed class NvencH264Encoder : IGpuVideoEncoder
 
         // The index is taken before incrementing, so the first frame gets index 0.
         uint frameIndex = _frameIndex++;
-        byte[] bytes;
+        List<byte[]> packets;
         // NV12 and BGRA go straight to NVENC. Any other format is first converted to NV12 on the
         // GPU.
         if (gpuFrame.DxgiFormat == DxgiFormatNv12)
         {
-            bytes = _nvenc!.EncodeNv12Texture(gpuFrame.D3D11Texture, packet.Timestamp100Ns, packet.Duration100Ns, frameIndex);
+            packets = _nvenc!.EncodeNv12Texture(gpuFrame.D3D11Texture, packet.Timestamp100Ns, packet.Duration100Ns, frameIndex);
         }
         else if (gpuFrame.DxgiFormat == DxgiFormatB8G8R8A8Unorm)
         {
-            bytes = _nvenc!.EncodeBgraTexture(gpuFrame.D3D11Texture, packet.Timestamp100Ns, packet.Duration100Ns, frameIndex);
+            packets = _nvenc!.EncodeBgraTexture(gpuFrame.D3D11Texture, packet.Timestamp100Ns, packet.Duration100Ns, frameIndex);
         }
         else
         {
             using GpuFrameDescriptor nv12 = _converter!.ConvertToNv12(gpuFrame);
             Nv12GpuConvertedFrames++;
-            bytes = _nvenc!.EncodeNv12Texture(nv12.D3D11Texture, packet.Timestamp100Ns, packet.Duration100Ns, frameIndex);
+            packets = _nvenc!.EncodeNv12Texture(nv12.D3D11Texture, packet.Timestamp100Ns, packet.Duration100Ns, frameIndex);
         }
 
         // Every submitted frame queues its timing even when no packet comes back yet. Packets are
@@ -145,8 +145,8 @@ public sealed class NvencH264Encoder : IGpuVideoEncoder
         // submission order.
         _pendingSamples.Enqueue((packet.Timestamp100Ns, Math.Max(1, packet.Duration100Ns)));
         // An empty result means the encoder is still holding the frame; its timing waits in the
-        // queue for a later packet.
-        if (bytes.Length > 0) WriteEncodedPacket(bytes);
+        // queue for a later packet. Once it lets go, the held frames' packets come first.
+        foreach (var bytes in packets) WriteEncodedPacket(bytes);
         FramesWritten++;
         RuntimeStatus = _nvenc!.RuntimeSummary +
             $" • direct BGRA/NV12 • frames {FramesWritten:N0} • {BitstreamBytesWritten / 1024.0 / 1024.0:F1} MiB" +
@@ -187,10 +187,24 @@ public sealed class NvencH264Encoder : IGpuVideoEncoder
         }
 
         _device = gpuFrame.D3D11Device;
-        _converter = new D3D11VideoProcessorConverter(gpuFrame.D3D11Device, gpuFrame.D3D11Context, _width, _height);
-        _nvenc = new NvencNative();
-        _nvenc.Initialize(gpuFrame.D3D11Device, _width, _height, _fps, _bitrateMbps,
-            _preset, _rateControl, _profile, _usageMode, _maxBitrateMbps, _constQp, _gopSeconds, _outputBufferCount);
+        _converter ??= new D3D11VideoProcessorConverter(gpuFrame.D3D11Device, gpuFrame.D3D11Context, _width, _height);
+        // The field is set only once the native encoder is initialized, so a failed start is
+        // tried again on the next frame rather than skipped.
+        var nvenc = new NvencNative();
+        try
+        {
+            nvenc.Initialize(gpuFrame.D3D11Device, _width, _height, _fps, _bitrateMbps,
+                _preset, _rateControl, _profile, _usageMode, _maxBitrateMbps, _constQp, _gopSeconds, _outputBufferCount);
+        }
+        catch
+        {
+            _finalCheckpoint = nvenc.LastCheckpoint;
+            _finalFailureStage = nvenc.LastFailureStage;
+            _finalFailureMessage = nvenc.LastFailureMessage;
+            nvenc.Dispose();
+            throw;
+        }
+        _nvenc = nvenc;
         RuntimeStatus = _nvenc.RuntimeSummary;
     }
 
@@ -220,8 +234,9 @@ public sealed class NvencH264Encoder : IGpuVideoEncoder
         {
             if (_nvenc is not null)
             {
-                // EOS flush, then drop timing entries that never got a matching packet.
-                _nvenc.Flush();
+                // EOS flush writes the packets of the frames the encoder still held, then drops
+                // timing entries that never got a matching packet.
+                foreach (var bytes in _nvenc.Flush()) WriteEncodedPacket(bytes);
                 // Timings still queued after the flush had no packet and are counted, then
                 // discarded.
                 int unmatchedPending = _pendingSamples.Count;

@@ -47,6 +47,7 @@ internal sealed class NvencNative : IDisposable
     private nint _d3d11Device;
     private readonly List<nint> _bitstreams = [];
     private readonly Dictionary<nint, nint> _registeredResources = [];
+    private readonly Queue<nint> _heldOutputs = new();
     private int _nextBitstream;
     private bool _initialized;
     private bool _disposed;
@@ -173,7 +174,8 @@ internal sealed class NvencNative : IDisposable
         LastCheckpoint = "NVENC_ENCODER_INITIALIZED";
         CreateBitstreamBuffers();
         LastCheckpoint = "NVENC_BITSTREAM_BUFFERS_READY";
-        RuntimeSummary = $"NVENC API {ApiMajor}.{ApiMinor} • H.264 NV12 • {Width}x{Height}@{Fps} • {Preset} • {UsageMode} • {RateControlSummary()} • output-pool {OutputBufferCount}";
+        // InitializeH264's summary says which config path is active; only the pool size is added.
+        RuntimeSummary += $" • output-pool {OutputBufferCount}";
         _initialized = true;
         LastCheckpoint = "NVENC_READY_FOR_GPU_RESOURCE";
     }
@@ -185,7 +187,7 @@ internal sealed class NvencNative : IDisposable
         string? probeFailure = null;
         try
         {
-            // Builds the driver's low-latency config for the selected preset, then
+            // Builds the driver's config for the selected preset and usage mode, then
             // writes the user's own CBR/VBR/CQP, bitrate, GOP and H.264 profile.
             // The config is proved on a separate throw-away NVENC session before
             // the recording session is initialized.
@@ -193,7 +195,7 @@ internal sealed class NvencNative : IDisposable
             // The built config is first tried on a separate throw-away session. A rejected config
             // therefore never touches the recording session. On rejection the config is freed and
             // the null-config path below runs instead.
-            if (!ProbeInitializeConfig(configuredRate, preset, 2, out probeFailure))
+            if (!ProbeInitializeConfig(configuredRate, preset, Tuning, out probeFailure))
             {
                 Marshal.FreeHGlobal(configuredRate);
                 configuredRate = nint.Zero;
@@ -214,10 +216,10 @@ internal sealed class NvencNative : IDisposable
         {
             try
             {
-                var configuredStatus = InitializeSession(_encoder, preset, 2, configuredRate, $"{Preset}/realtime/preset-config-rc");
+                var configuredStatus = InitializeSession(_encoder, preset, Tuning, configuredRate, $"{Preset}/{UsageMode}/preset-config-rc");
                 if (configuredStatus == NvSuccess)
                 {
-                    RuntimeSummary = $"NVENC API {ApiMajor}.{ApiMinor} • init {Preset}/preset-config • native {RateControlSummary()} • LowLatency • H.264 BGRA/NV12 • {Width}x{Height}@{Fps}";
+                    RuntimeSummary = $"NVENC API {ApiMajor}.{ApiMinor} • init {Preset}/preset-config • native {RateControlSummary()} • {UsageMode} • H.264 BGRA/NV12 • {Width}x{Height}@{Fps}";
                     LastFailureStage = null;
                     LastFailureMessage = null;
                     return;
@@ -231,10 +233,10 @@ internal sealed class NvencNative : IDisposable
 
         // Passing a null encodeConfig leaves rate control, GOP and profile at the driver's preset
         // defaults. The user's CBR/VBR/CQP settings do not apply on this path.
-        var fallback = InitializeSession(_encoder, preset, 2, nint.Zero, $"{Preset}/realtime/null-config-fallback");
+        var fallback = InitializeSession(_encoder, preset, Tuning, nint.Zero, $"{Preset}/{UsageMode}/null-config-fallback");
         if (fallback == NvSuccess)
         {
-            RuntimeSummary = $"NVENC API {ApiMajor}.{ApiMinor} • init {Preset}/null-config fallback • LowLatency • driver-default RC • H.264 BGRA/NV12 • {Width}x{Height}@{Fps}";
+            RuntimeSummary = $"NVENC API {ApiMajor}.{ApiMinor} • init {Preset}/null-config fallback • {UsageMode} • driver-default RC • H.264 BGRA/NV12 • {Width}x{Height}@{Fps}";
             LastFailureStage = null;
             // Stage and message are cleared on success, but a probe failure is still reported so
             // the fallback stays visible.
@@ -252,13 +254,13 @@ internal sealed class NvencNative : IDisposable
         // embedded config as well.
         WriteU32(preset, 0, StructVersion(4) | 0x8000_0000u);
         WriteU32(preset, 8, StructVersion(7) | 0x8000_0000u);
-        // The tuning value 2 is the same one later passed to InitializeSession, so the preset
+        // The tuning value is the same one later passed to InitializeSession, so the preset
         // config and the session agree on tuning.
-        var status = Fn<GetPresetConfigExDelegate>(39)(_encoder, H264Guid, presetGuid, 2, preset);
+        var status = Fn<GetPresetConfigExDelegate>(39)(_encoder, H264Guid, presetGuid, Tuning, preset);
         if (status != NvSuccess)
         {
             Marshal.FreeHGlobal(preset);
-            throw new InvalidOperationException($"NvEncGetEncodePresetConfigEx(P6, LowLatency) failed with NVENC status {status}.");
+            throw new InvalidOperationException($"NvEncGetEncodePresetConfigEx({Preset}, {UsageMode}) failed with NVENC status {status}.");
         }
 
         // Start from the driver preset, then override profile, GOP and rate control.
@@ -396,6 +398,11 @@ internal sealed class NvencNative : IDisposable
         _ => ProfileAutoGuid,
     };
 
+    /// <summary>
+    /// NV_ENC_TUNING_INFO for the usage mode: high quality (1) for Quality, low latency (2) otherwise.
+    /// </summary>
+    private uint Tuning => UsageMode == NvencUsageMode.Quality ? 1u : 2u;
+
     private string RateControlSummary() => RateControl switch
     {
         NvencRateControl.Vbr => $"VBR {BitrateMbps}/{MaxBitrateMbps} Mbps",
@@ -433,13 +440,13 @@ internal sealed class NvencNative : IDisposable
         return _bitstreams[_nextBitstream++ % _bitstreams.Count];
     }
 
-    public byte[] EncodeNv12Texture(nint nv12Texture, long timestamp100Ns, long duration100Ns, uint frameIndex)
+    public List<byte[]> EncodeNv12Texture(nint nv12Texture, long timestamp100Ns, long duration100Ns, uint frameIndex)
         => EncodeTexture(nv12Texture, BufferFormatNv12, timestamp100Ns, duration100Ns, frameIndex);
 
-    public byte[] EncodeBgraTexture(nint bgraTexture, long timestamp100Ns, long duration100Ns, uint frameIndex)
+    public List<byte[]> EncodeBgraTexture(nint bgraTexture, long timestamp100Ns, long duration100Ns, uint frameIndex)
         => EncodeTexture(bgraTexture, BufferFormatArgb, timestamp100Ns, duration100Ns, frameIndex);
 
-    private byte[] EncodeTexture(nint texture, int bufferFormat, long timestamp100Ns, long duration100Ns, uint frameIndex)
+    private List<byte[]> EncodeTexture(nint texture, int bufferFormat, long timestamp100Ns, long duration100Ns, uint frameIndex)
     {
         EnsureInitialized();
         if (texture == nint.Zero) throw new ArgumentNullException(nameof(texture));
@@ -482,17 +489,19 @@ internal sealed class NvencNative : IDisposable
             LastCheckpoint = "NVENC_ENCODE_PICTURE";
             var encodeStatus = Fn<EncodePictureDelegate>(16)(_encoder, pic);
             if (encodeStatus != NvSuccess && encodeStatus != NvNeedMoreInput) Check(encodeStatus, "NvEncEncodePicture");
-            // On need-more-input the caller receives an empty array. Such a frame produces no
+            // On need-more-input the caller receives an empty list. Such a frame produces no
             // bytes now.
             if (encodeStatus == NvNeedMoreInput)
             {
                 NeedMoreInputCount++;
                 // The encoder may defer output for this input. Do NOT lock an
-                // output that was never written.
+                // output that was never written; it is held until a later success or the EOS flush.
+                _heldOutputs.Enqueue(outputBuffer);
                 return [];
             }
             LastCheckpoint = "NVENC_LOCK_BITSTREAM";
-            var encoded = LockAndCopyBitstream(outputBuffer);
+            _heldOutputs.Enqueue(outputBuffer);
+            var encoded = LockHeldOutputs();
             LastCheckpoint = "NVENC_FRAME_ENCODED";
             OutputDrainCount++;
             return encoded;
@@ -541,7 +550,7 @@ internal sealed class NvencNative : IDisposable
         finally { Marshal.FreeHGlobal(reg); }
     }
 
-    public byte[] Flush()
+    public List<byte[]> Flush()
     {
         // Flush is a no-op before initialization or after disposal, so it is harmless during
         // shutdown paths.
@@ -555,12 +564,22 @@ internal sealed class NvencNative : IDisposable
             WriteU32(pic, 16, PicFlagEos);
             LastCheckpoint = "NVENC_ENCODE_PICTURE";
             var status = Fn<EncodePictureDelegate>(16)(_encoder, pic);
-            // Need-more-input is accepted for the end-of-stream call. This method always returns
-            // an empty array.
+            // Need-more-input is accepted for the end-of-stream call. The packets of the frames
+            // the encoder still held are returned in submission order.
             if (status != NvSuccess && status != NvNeedMoreInput) Check(status, "NvEncEncodePicture(EOS)");
-            return [];
+            return LockHeldOutputs();
         }
         finally { Marshal.FreeHGlobal(pic); }
+    }
+
+    /// <summary>
+    /// Locks every output buffer still waiting, oldest first: one packet per submitted frame.
+    /// </summary>
+    private List<byte[]> LockHeldOutputs()
+    {
+        var packets = new List<byte[]>();
+        while (_heldOutputs.Count > 0) packets.Add(LockAndCopyBitstream(_heldOutputs.Dequeue()));
+        return packets;
     }
 
     private byte[] LockAndCopyBitstream(nint bitstream)

@@ -38,7 +38,16 @@ namespace Windows.Graphics.DirectX.Direct3D11
 {
     public interface IDirect3DDevice : IDisposable { }
 
-    public interface IDirect3DSurface : IDisposable { }
+    public struct Direct3DSurfaceDescription
+    {
+        public int Width;
+        public int Height;
+    }
+
+    public interface IDirect3DSurface : IDisposable
+    {
+        Direct3DSurfaceDescription Description { get; }
+    }
 }
 
 namespace Windows.Storage.Streams

@@ -254,7 +254,8 @@ public sealed class WindowsGraphicsCaptureBackend : IGpuCaptureBackend, ICapture
             result = SoftwareBitmapBridge.ToBitmap(sw);
         }
 
-        if (includeCursor)
+        // When the session already draws the cursor into the frame, painting it here would give two.
+        if (includeCursor && !_sessionCursorCaptureActive)
         {
             using var g = Graphics.FromImage(result);
             // The cursor painter works in screen coordinates, so the bitmap is placed at the
@@ -335,12 +336,14 @@ public sealed class WindowsGraphicsCaptureBackend : IGpuCaptureBackend, ICapture
             if (hr < 0 || resource == nint.Zero)
                 Marshal.ThrowExceptionForHR(hr);
 
-            // The copy texture is sized from FrameSize as it stands now, which may already reflect
-            // a resize.
-            copy = AcquireBgraCopyTexture(FrameSize.Width, FrameSize.Height);
+            // The copy texture takes the captured surface's own size: right after a resize FrameSize
+            // is already new while the surface still has the old pool size, and CopyResource copies
+            // nothing between textures of different sizes.
+            var surfaceSize = acquired.Surface.Description;
+            copy = AcquireBgraCopyTexture(surfaceSize.Width, surfaceSize.Height);
             CallCopyResource(_nativeContext, copy, resource);
             var sourceOrigin = GetSourceOrigin();
-            var packetSize = FrameSize;
+            var packetSize = new Size(surfaceSize.Width, surfaceSize.Height);
             var nativeDevice = _nativeDevice;
             var nativeContext = _nativeContext;
             // Each descriptor holds its own reference on the device, the context and the copy
@@ -383,15 +386,23 @@ public sealed class WindowsGraphicsCaptureBackend : IGpuCaptureBackend, ICapture
     }
 
     /// <summary>
-    /// Reuses a pooled texture when one is available; otherwise creates a new one and tracks it in
-    /// _bgraCopyAll so Dispose can release it.
+    /// Reuses a pooled texture of the requested size when one is available; otherwise creates a new
+    /// one and tracks it in _bgraCopyAll so Dispose can release it.
     /// </summary>
     private nint AcquireBgraCopyTexture(int width, int height)
     {
         lock (_gpuCopyGate)
         {
-            if (_bgraCopyPool.Count > 0)
-                return _bgraCopyPool.Dequeue();
+            while (_bgraCopyPool.Count > 0)
+            {
+                var pooled = _bgraCopyPool.Dequeue();
+                CallGetDesc(pooled, out var pooledDesc);
+                if (pooledDesc.Width == width && pooledDesc.Height == height)
+                    return pooled;
+                // A texture of the size before a resize is released rather than reused.
+                _bgraCopyAll.Remove(pooled);
+                Marshal.Release(pooled);
+            }
 
             var desc = new Texture2DDesc
             {
@@ -540,6 +551,18 @@ public sealed class WindowsGraphicsCaptureBackend : IGpuCaptureBackend, ICapture
     {
         var del = Marshal.GetDelegateForFunctionPointer<CreateTexture2DDelegate>(Fn(device, 5));
         return del(device, ref desc, nint.Zero, out texture);
+    }
+
+    [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+    private delegate void GetDescDelegate(nint self, out Texture2DDesc desc);
+
+    /// <summary>
+    /// ID3D11Texture2D::GetDesc, slot 10 after IUnknown, ID3D11DeviceChild and ID3D11Resource.
+    /// </summary>
+    private static void CallGetDesc(nint texture, out Texture2DDesc desc)
+    {
+        var del = Marshal.GetDelegateForFunctionPointer<GetDescDelegate>(Fn(texture, 10));
+        del(texture, out desc);
     }
 
     [UnmanagedFunctionPointer(CallingConvention.StdCall)]

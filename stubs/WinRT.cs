@@ -38,16 +38,7 @@ namespace Windows.Graphics.DirectX.Direct3D11
 {
     public interface IDirect3DDevice : IDisposable { }
 
-    public struct Direct3DSurfaceDescription
-    {
-        public int Width;
-        public int Height;
-    }
-
-    public interface IDirect3DSurface : IDisposable
-    {
-        Direct3DSurfaceDescription Description { get; }
-    }
+    public interface IDirect3DSurface : IDisposable { }
 }
 
 namespace Windows.Storage.Streams

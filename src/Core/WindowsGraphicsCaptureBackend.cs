@@ -339,11 +339,11 @@ public sealed class WindowsGraphicsCaptureBackend : IGpuCaptureBackend, ICapture
             // The copy texture takes the captured surface's own size: right after a resize FrameSize
             // is already new while the surface still has the old pool size, and CopyResource copies
             // nothing between textures of different sizes.
-            var surfaceSize = acquired.Surface.Description;
-            copy = AcquireBgraCopyTexture(surfaceSize.Width, surfaceSize.Height);
+            CallGetDesc(resource, out var surfaceDesc);
+            var packetSize = new Size((int)surfaceDesc.Width, (int)surfaceDesc.Height);
+            copy = AcquireBgraCopyTexture(packetSize.Width, packetSize.Height);
             CallCopyResource(_nativeContext, copy, resource);
             var sourceOrigin = GetSourceOrigin();
-            var packetSize = new Size(surfaceSize.Width, surfaceSize.Height);
             var nativeDevice = _nativeDevice;
             var nativeContext = _nativeContext;
             // Each descriptor holds its own reference on the device, the context and the copy
